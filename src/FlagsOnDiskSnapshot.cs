@@ -13,8 +13,8 @@ namespace Google.Play.Games.Service.Phenotype
     public sealed class FlagsOnDiskSnapshot
     {
         public FlagsOnDiskSnapshot(ExperimentFlagSnapshot snapshot, DateTimeOffset? clientSyncTime,
-            ExperimentFlagSnapshot.Types.Features? overrideFeatures,
-            ExperimentFlagSnapshot.Types.Features? overrideFeaturesFromFile)
+            ExperimentFlagSnapshot.Types.Features? overrideFeatures = null,
+            ExperimentFlagSnapshot.Types.Features? overrideFeaturesFromFile = null)
         {
             // Only the snapshot is required; the view model reads it unconditionally.
             Snapshot = Require.NotNull(snapshot);

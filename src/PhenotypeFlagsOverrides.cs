@@ -130,14 +130,13 @@ namespace Google.Play.Games.Service.Phenotype
                 // This is set before the parsing steps below, so it stays true even if a later
                 // step throws into the catch.
                 WasLaunchedWithOverrides = true;
-                // A file without ForcedExperimentTags makes UnionWith throw on null, which lands
-                // in the catch and discards the whole file.
-                _forcedExperimentTags.UnionWith(finalFlags.ForcedExperimentTags);
+                // A file without ForcedExperimentTags forces no tags.
+                _forcedExperimentTags.UnionWith(finalFlags.ForcedExperimentTags ?? []);
                 EnvironmentVariableOverrides = finalFlags.EnvironmentVariableOverrides;
                 // ForcedFlags is turned back into JSON so the protobuf JSON parser can build
-                // Features. A null ForcedFlags serializes as "null".
+                // Features. A file without ForcedFlags forces no flags.
                 var features = ExperimentFlagSnapshot.Types
-                    .Features.Parser.ParseJson(JsonConvert.SerializeObject(finalFlags.ForcedFlags));
+                    .Features.Parser.ParseJson(JsonConvert.SerializeObject(finalFlags.ForcedFlags ?? []));
                 return features;
             }
             catch (Exception e)

@@ -730,7 +730,7 @@ public partial class PhenotypeModule : Module<Runnable>, IPhenotypeModuleTestInt
     IMutableProtoObservableTestInterface<ApplicationProperties>
         IPhenotypeModuleTestInterface.ApplicationProperties => _applicationProperties;
 
-    private class PhenotypeControllerImpl : IPhenotypeController
+    private class PhenotypeControllerImpl : IPhenotypeController, IAsyncDisposable
     {
         private readonly PhenotypeModule _module;
 
