@@ -12,8 +12,8 @@ namespace Google.Play.Games.Observables
     public interface IMutableProtoObservableTestInterface<T>
     {
         /// <summary>
-        /// True once every subscriber has taken the newest value and asked for the next one; false
-        /// when that takes longer than the timeout.
+        /// True once the newest value has been taken by every subscriber, and by at least one, and
+        /// each has asked for the next one; false when that takes longer than the timeout.
         /// </summary>
         Task<bool> WaitUntilIdleAsync(TimeSpan? timeout = null);
     }
@@ -132,7 +132,7 @@ namespace Google.Play.Games.Observables
             {
                 lock (_mutex)
                 {
-                    if (_subscribers.TrueForAll(s => s.Waiting && s.Version == _version)) return true;
+                    if (_subscribers.Count > 0 && _subscribers.TrueForAll(s => s.Waiting && s.Version == _version)) return true;
                 }
 
                 await Task.Delay(10);

@@ -21,7 +21,9 @@ public class JobTests
         await using var host = new Host(dir, productionConstructor: true);
         host.StartupPath.SetActiveFlagVersions("cl-1");
 
-        Assert.Equal(Outcome.FinishedFreshSnapshot, await host.StartAsync());
+        var flags = await host.StartFlagsControllerAsync();
+
+        Assert.Equal(Outcome.FinishedFreshSnapshot, await flags.BestEffortWaitForInitialSyncAsync(CancellationToken.None));
 
         Assert.Contains($"event {BattlestarEventCode.BssPhenotypeSyncNowIfStaleFunctionCheckInitiate}", host.Recorder.Lines);
         Assert.Contains(host.Recorder.Lines, l => l.StartsWith($"event {BattlestarEventCode.PhenotypeLibrarySyncFinished} {{ \"phenotypeDetails\""));
