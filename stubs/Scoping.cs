@@ -27,6 +27,10 @@ namespace Google.Hpe.Scoping
         private readonly CancellationTokenSource _ended = new();
         private readonly List<Scope> _children = [];
 
+        // Work made from this scope waits on _activatedForWork, whose continuations run inline, so
+        // it has started by the time anyone waiting on Activated goes on.
+        private readonly TaskCompletionSource _activatedForWork = new();
+
         protected TaskCompletionSource Activated { get; } =
             new(TaskCreationOptions.RunContinuationsAsynchronously);
 
@@ -37,6 +41,21 @@ namespace Google.Hpe.Scoping
         /// Throws when the scope failed to activate, or was cancelled when it ended first.
         /// </summary>
         public Task WaitForActivationAsync() => Activated.Task;
+
+        internal Task WaitForActivationOfWorkAsync() => _activatedForWork.Task;
+
+        protected bool SetActivated()
+        {
+            if (!_activatedForWork.TrySetResult()) return false;
+            Activated.TrySetResult();
+            return true;
+        }
+
+        internal void Fail(Exception e)
+        {
+            _activatedForWork.TrySetException(e);
+            Activated.TrySetException(e);
+        }
 
         internal void AddChild(Scope child)
         {
@@ -63,6 +82,7 @@ namespace Google.Hpe.Scoping
                 _children.Clear();
             }
 
+            _activatedForWork.TrySetCanceled();
             Activated.TrySetCanceled();
             foreach (var child in children)
             {
@@ -89,14 +109,12 @@ namespace Google.Hpe.Scoping
         public void Activate(T value)
         {
             _value = value;
-            if (!Activated.TrySetResult() && _disposeOnInvalidated)
+            if (!SetActivated() && _disposeOnInvalidated)
             {
                 // Ended while its value was being made: nothing else will dispose it.
                 _ = DisposeValueAsync();
             }
         }
-
-        internal void Fail(Exception e) => Activated.TrySetException(e);
 
         public Scoped<T> DisposeOnInvalidated()
         {
@@ -147,7 +165,19 @@ namespace Google.Hpe.Scoping
             _source = source;
         }
 
-        public BuiltScope AsyncCall(Func<CancellationToken, Task> call) => new(CallAsync(call));
+        /// <summary>
+        /// Ending the module or the scope cancels the call and waits for it to stop.
+        /// </summary>
+        public BuiltScope AsyncCall(Func<CancellationToken, Task> call)
+        {
+            var callScope = new CallScope(CallAsync(call));
+            foreach (var parent in _parents)
+            {
+                parent.AddChild(callScope);
+            }
+
+            return new BuiltScope(callScope.Work);
+        }
 
         private async Task CallAsync(Func<CancellationToken, Task> call)
         {
@@ -155,6 +185,23 @@ namespace Google.Hpe.Scoping
             using var ended = CancellationTokenSource.CreateLinkedTokenSource(
                 _parents.Select(parent => parent.InvalidationToken).ToArray());
             await call(ended.Token);
+        }
+
+        private sealed class CallScope(Task work) : Scope
+        {
+            public Task Work { get; } = work;
+
+            protected override async Task OnEndedAsync()
+            {
+                try
+                {
+                    await Work;
+                }
+                catch (Exception)
+                {
+                    // The call's own failure or cancellation is its caller's to see.
+                }
+            }
         }
 
         public Scoped<TOut> AsyncProvide<TOut>(Func<T, CancellationToken, Task<TOut>> provider) =>
@@ -189,7 +236,7 @@ namespace Google.Hpe.Scoping
         }
 
         private Task WaitForParentsAsync() =>
-            Task.WhenAll(_parents.Select(parent => parent.WaitForActivationAsync()));
+            Task.WhenAll(_parents.Select(parent => parent.WaitForActivationOfWorkAsync()));
     }
 
     public sealed class HostingBuilder<T, THosted> where THosted : ScopeHosted

@@ -104,7 +104,14 @@ public sealed class Host : IAsyncDisposable
     {
         await Module.EndAsync();
         await BackgroundOperations.WhenAllAsync();
-        Directory.Delete(Dir, true);
+        try
+        {
+            Directory.Delete(Dir, true);
+        }
+        catch (IOException)
+        {
+            // A sync that was under way when the module ended may still be writing.
+        }
     }
 }
 

@@ -145,9 +145,10 @@ public class JobTests
     [Fact]
     public async Task InstallerToken_SetWhileYoung()
     {
-        await using var host = new Host();
+        await using var host = new Host(flagsController: false);
         host.WriteInstallerData("installer", TimeSpan.FromDays(2));
-        await host.StartFlagsControllerAsync();
+        await host.StartAsync();
+        host.Controller.CheckOutFlagsSnapshot(UseSite.Client);
 
         Assert.Equal("installer", System.Text.Encoding.UTF8.GetString(host.Recorder.ExperimentTokens[1]));
     }
