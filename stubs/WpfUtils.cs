@@ -25,7 +25,11 @@ namespace Google.Play.Games.WpfUtils.ViewModels
 
     public class RelayCommand(Func<Task> execute) : ICommand
     {
-        public event EventHandler? CanExecuteChanged;
+        public event EventHandler? CanExecuteChanged
+        {
+            add { }
+            remove { }
+        }
 
         public bool CanExecute(object? parameter) => true;
 
