@@ -31,14 +31,6 @@ namespace Google.Play.Games.Observables
             _value = initialValue;
         }
 
-        public T Value
-        {
-            get
-            {
-                lock (_mutex) return _value;
-            }
-        }
-
         public void Commit(T value)
         {
             lock (_mutex) Publish(value);
