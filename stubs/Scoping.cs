@@ -170,12 +170,7 @@ namespace Google.Hpe.Scoping
         /// </summary>
         public BuiltScope AsyncCall(Func<CancellationToken, Task> call)
         {
-            var callScope = new CallScope(CallAsync(call));
-            foreach (var parent in _parents)
-            {
-                parent.AddChild(callScope);
-            }
-
+            var callScope = AddToParents(new CallScope(CallAsync(call)));
             return new BuiltScope(callScope.Work);
         }
 
@@ -212,12 +207,7 @@ namespace Google.Hpe.Scoping
 
         internal Scoped<TOut> Provide<TOut>(Func<T, Scoped<TOut>, Task<TOut>> provider)
         {
-            var provided = new Scoped<TOut>();
-            foreach (var parent in _parents)
-            {
-                parent.AddChild(provided);
-            }
-
+            var provided = AddToParents(new Scoped<TOut>());
             _ = ProvideAsync();
             return provided;
 
@@ -233,6 +223,16 @@ namespace Google.Hpe.Scoping
                     provided.Fail(e);
                 }
             }
+        }
+
+        private TScope AddToParents<TScope>(TScope child) where TScope : Scope
+        {
+            foreach (var parent in _parents)
+            {
+                parent.AddChild(child);
+            }
+
+            return child;
         }
 
         private Task WaitForParentsAsync() =>
