@@ -85,7 +85,7 @@ Console.WriteLine($"saved application properties: {await storageFactory.Create(r
 accounts.Onboard("example-account");
 await onboarding.WaitUntilOperationCompletedForTestingAsync();
 await testInterface.ProcessAllStateChangesAsync();
-Console.WriteLine("account onboarded: periodic syncs started");
+Console.WriteLine("account onboarded");
 
 if (OperatingSystem.IsWindows())
 {

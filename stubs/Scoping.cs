@@ -102,7 +102,8 @@ namespace Google.Hpe.Scoping
 
         public static Scoped<T> Invalidated { get; } = CreateInvalidated();
 
-        public T Value => Activated.Task.IsCompletedSuccessfully
+        // Readable by the work that this scope's activation starts, before Activated is set.
+        public T Value => WaitForActivationOfWorkAsync().IsCompletedSuccessfully
             ? _value!
             : throw new InvalidOperationException("Scope is not active");
 

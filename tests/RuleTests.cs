@@ -264,7 +264,7 @@ public class ApplicationPropertiesTests
         await earlier.Module.EndAsync();
 
         await using var host = new Host(earlier.Dir);
-        await host.StartAsync();
+        await host.StartFlagsControllerAsync();
 
         Assert.Equal(GraphicsApiType.Vulkan, host.Library.ApplicationProperties!.GraphicsApiType);
     }
