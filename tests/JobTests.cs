@@ -135,6 +135,7 @@ public class JobTests
         var flags = await host.StartFlagsControllerAsync();
 
         Assert.Equal(9, flags.Flags.RecorderFeature.InstallerExperimentTokenTtlDays);
+        Assert.False(flags.Flags.SidebarFeature.EnableSidebarCollapsibility);
         Assert.True(host.Module.WasLaunchedWithOverrides);
         Assert.Equal("on", System.Environment.GetEnvironmentVariable("PHENOTYPE_TEST_OVERRIDE"));
         Assert.Equal(["tag_a"], host.Library.ApplicationProperties!.ForcedExperimentTags);
