@@ -498,7 +498,7 @@ public partial class PhenotypeModule : Module<Runnable>, IPhenotypeModuleTestInt
             }
 
             var useSiteCount =
-                _useSiteCounts.AddOrUpdate(useSite, 0, (_, count) => count + 1);
+                _useSiteCounts.AddOrUpdate(useSite, 1, (_, count) => count + 1);
             _log.Debug($"use site count for {useSite}: {useSiteCount}");
 
             var details = new RecordDetails
@@ -679,8 +679,13 @@ public partial class PhenotypeModule : Module<Runnable>, IPhenotypeModuleTestInt
         }
     }
 
-    List<FlagsCheckoutInfo> IExperimentFlagsDebugModel.GetSortedCheckoutInfo() =>
-        _checkOuts.Values.OrderBy(v => v.CheckoutTime).ToList();
+    List<FlagsCheckoutInfo> IExperimentFlagsDebugModel.GetSortedCheckoutInfo()
+    {
+        using (Lock.On(_committedSnapshotMutex))
+        {
+            return _checkOuts.Values.OrderBy(v => v.CheckoutTime).ToList();
+        }
+    }
 
     string IExperimentFlagsDebugModel.GetImmediateSyncAttemptOutcome() =>
         _immediateSyncTask.TryGetCompletedResult(out var outcome)
@@ -701,6 +706,8 @@ public partial class PhenotypeModule : Module<Runnable>, IPhenotypeModuleTestInt
 
         _experimentFlagsDebugViewModel.UpdateSnapshotTextBlocks();
         _experimentFlagsDebugView.ShowDialog();
+        // ShowDialog returns once the window is closed, so the next request opens a new one.
+        _experimentFlagsDebugView = null;
     }
 
     private void UpdateApplicationProperties(GraphicsApiType graphicsApiType,
