@@ -80,7 +80,7 @@ namespace Google.Play.Games.Service.Phenotype
             OnFlagsRefreshed?.Invoke(this, EventArgs.Empty);
         }
 
-        /// <inheritdoc cref="IPhenotypeModule.GetFlagsCheckoutDetails"/>
+        /// <inheritdoc cref="IPhenotypeFlagsController.GetFlagsCheckoutDetails"/>
         public PhenotypeDetails.Types.FlagsCheckoutDetails GetFlagsCheckoutDetails()
         {
             return _phenotypeController.GetFlagsCheckoutDetails();
