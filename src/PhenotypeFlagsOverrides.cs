@@ -91,8 +91,7 @@ namespace Google.Play.Games.Service.Phenotype
             // instead of an exception. The dialog task is not awaited.
             try
             {
-                var features = ExperimentFlagSnapshot.Types.Features.Parser.ParseJson(_flagsOverrideJsonFromSettings);
-                return features;
+                return ExperimentFlagSnapshot.Types.Features.Parser.ParseJson(_flagsOverrideJsonFromSettings);
             }
             catch (Exception e)
             {
@@ -135,9 +134,8 @@ namespace Google.Play.Games.Service.Phenotype
                 EnvironmentVariableOverrides = finalFlags.EnvironmentVariableOverrides;
                 // ForcedFlags is turned back into JSON so the protobuf JSON parser can build
                 // Features. A file without ForcedFlags forces no flags.
-                var features = ExperimentFlagSnapshot.Types
+                return ExperimentFlagSnapshot.Types
                     .Features.Parser.ParseJson(JsonConvert.SerializeObject(finalFlags.ForcedFlags ?? []));
-                return features;
             }
             catch (Exception e)
             {

@@ -290,9 +290,7 @@ public partial class PhenotypeModule : Module<Runnable>, IPhenotypeModuleTestInt
             _recorderLogger.LogInstantEventWithMetric(
                 BattlestarEventCode.BssPhenotypeLibraryInitIcuCommitDurationAttemptedButFailedMs,
                 _bssStartTime.GetTimeSinceStartMs());
-            _immediateSyncTask =
-                Task.FromResult<IPhenotypeModule.InitialSyncAttemptOutcome>(IPhenotypeModule.InitialSyncAttemptOutcome
-                    .LibraryError);
+            _immediateSyncTask = Task.FromResult(IPhenotypeModule.InitialSyncAttemptOutcome.LibraryError);
         }
     }
 
@@ -749,7 +747,7 @@ public partial class PhenotypeModule : Module<Runnable>, IPhenotypeModuleTestInt
         public BattlestarFlagsCheckout CheckOutFlagsSnapshot(IPhenotypeModule.SnapshotUseSite useSite) =>
             _module.CheckOutFlagsSnapshot(useSite);
 
-        public Google.Play.Games.Metrics.PhenotypeDetails.Types.FlagsCheckoutDetails GetFlagsCheckoutDetails() =>
+        public PhenotypeDetails.Types.FlagsCheckoutDetails GetFlagsCheckoutDetails() =>
             _module.GetFlagsCheckoutDetails();
 
         public void UpdateApplicationProperties(GraphicsApiType graphicsApiType, HypervisorType hypervisorType,
@@ -985,7 +983,7 @@ public partial class PhenotypeModule : Module<Runnable>, IPhenotypeModuleTestInt
         }
 
         // Construct the client info message
-        var clientInfo = new BattlestarClientInfo
+        return new BattlestarClientInfo
         {
             BuildVersion = _battlestarEnvironment.VersionCode,
             BuildType = _battlestarEnvironment.VersionType,
@@ -994,8 +992,6 @@ public partial class PhenotypeModule : Module<Runnable>, IPhenotypeModuleTestInt
             CpuManufacturer = cpuManufacturer,
             SystemPhysicalMemoryBytes = systemMemoryBytes,
         };
-
-        return clientInfo;
     }
 
     private static BattlestarClientInfo.Types.BattlestarMachineTier ConvertMachineTier(Tier tier)
