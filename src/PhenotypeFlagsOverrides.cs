@@ -124,18 +124,18 @@ namespace Google.Play.Games.Service.Phenotype
             try
             {
                 var flagsString = _phenotypeFlagsOverridesReader.Read(_flagsOverridePath, recorderLogger);
-                var finalFlags = JsonConvert.DeserializeObject<OverrideFromFile>(flagsString);
+                var overrideFromFile = JsonConvert.DeserializeObject<OverrideFromFile>(flagsString);
 
                 // This is set before the parsing steps below, so it stays true even if a later
                 // step throws into the catch.
                 WasLaunchedWithOverrides = true;
                 // A file without ForcedExperimentTags forces no tags.
-                _forcedExperimentTags.UnionWith(finalFlags.ForcedExperimentTags ?? []);
-                EnvironmentVariableOverrides = finalFlags.EnvironmentVariableOverrides;
+                _forcedExperimentTags.UnionWith(overrideFromFile.ForcedExperimentTags ?? []);
+                EnvironmentVariableOverrides = overrideFromFile.EnvironmentVariableOverrides;
                 // ForcedFlags is turned back into JSON so the protobuf JSON parser can build
                 // Features. A file without ForcedFlags forces no flags.
                 return ExperimentFlagSnapshot.Types
-                    .Features.Parser.ParseJson(JsonConvert.SerializeObject(finalFlags.ForcedFlags ?? []));
+                    .Features.Parser.ParseJson(JsonConvert.SerializeObject(overrideFromFile.ForcedFlags ?? []));
             }
             catch (Exception e)
             {
